@@ -344,10 +344,10 @@ namespace LorviRio
         // Five independent switches. Each one is applied only once; its original
         // value is stored in the state file so that a revert can restore it.
         // -------------------------------------------------------------------
-        static readonly string[] OptKeys = { "nagle", "qos", "throttle", "power", "dns" };
+        internal static readonly string[] OptKeys = { "nagle", "qos", "throttle", "power", "dns" };
 
         // the secondary resolver that goes with each known primary
-        static readonly Dictionary<string, string> DnsPair = new Dictionary<string, string>
+        internal static readonly Dictionary<string, string> DnsPair = new Dictionary<string, string>
         {
             { "1.1.1.1", "1.0.0.1" }, { "1.0.0.1", "1.1.1.1" },
             { "8.8.8.8", "8.8.4.4" }, { "8.8.4.4", "8.8.8.8" },

@@ -26,7 +26,7 @@ namespace LorviRio {
     }
 
     static string ExePath() {
-      return Process.GetCurrentProcess().MainModule.FileName;
+      return System.Windows.Forms.Application.ExecutablePath;
     }
 
     // true if version a is strictly newer than version b (dot-separated numbers)
