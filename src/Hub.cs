@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace LorviRio
@@ -33,13 +32,13 @@ namespace LorviRio
             Row(new Label { Text = "Region lock - game", AutoSize = true }, game,
                 new Label { Text = "executables (comma-separated, no .exe)", AutoSize = true }, exes);
             Row(Button("Lock", async () => ShowRegion(await NetTool.Lock(Program.Http,
-                    Ser(new Dictionary<string, object> { { "game", game.Text }, { "exes", Exes() } })))),
+                    NetTool.Ser(new Dictionary<string, object> { { "game", game.Text }, { "exes", Exes() } })))),
                 Button("Unlock", async () => ShowRegion(await NetTool.Unlock())));
             Row(regionAnswer); Row(regionState);
 
             Row(new Label { Text = "Optimisation", AutoSize = true });
             Row(items.Concat(new Control[] { new Label { Text = "DNS", AutoSize = true }, dns }).ToArray());
-            Row(Button("Apply", async () => ShowOpt(await NetTool.OptApply(Ser(new Dictionary<string, object>
+            Row(Button("Apply", async () => ShowOpt(await NetTool.OptApply(NetTool.Ser(new Dictionary<string, object>
                 {
                     { "items", items.Where(c => c.Checked).Select(c => c.Text).ToArray() },
                     { "exes", Exes() }, { "dns", dns.Text },
@@ -77,7 +76,6 @@ namespace LorviRio
         }
 
         static Label Answer() { return new Label { AutoSize = true, MaximumSize = new System.Drawing.Size(720, 0) }; }
-        static string Ser(object o) { return new JavaScriptSerializer().Serialize(o); }
         string[] Exes() { return exes.Text.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray(); }
 
         void Row(params Control[] controls)

@@ -71,7 +71,7 @@ namespace LorviRio
         /// </summary>
         const string RuleName = "Zendavel EU Lock";
 
-        static string Ser(object o)
+        internal static string Ser(object o)
         {
             // MaxJsonLength is raised to int.MaxValue so large payloads such as the downloaded
             // range lists are not rejected by the serializer's default length limit.
