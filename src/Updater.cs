@@ -90,7 +90,8 @@ namespace LorviRio {
         try {
           File.Copy(ReadyPath, exe, true);   // putting the new exe in place
         } catch {
-          File.Move(bak, exe);               // copy failed -> restore, fall back to staged copy
+          File.Delete(exe);                  // copy failed -> drop any partial copy, restore,
+          File.Move(bak, exe);               // fall back to staged copy
           launch = ReadyPath;
         }
       } catch {
@@ -130,12 +131,11 @@ namespace LorviRio {
           using (var fs = File.Create(part))
             await s.CopyToAsync(fs);
         }
-        // no sha256 in the feed = trust the feed's TLS.
-        if (!string.IsNullOrEmpty(hash)) {
-          if (!string.Equals(Sha256(part), hash.Trim().ToLowerInvariant(),
-                             StringComparison.OrdinalIgnoreCase)) {
-            File.Delete(part); return;
-          }
+        // no sha256 in the feed, or one that doesn't match = nothing is staged.
+        if (string.IsNullOrEmpty(hash) ||
+            !string.Equals(Sha256(part), hash.Trim().ToLowerInvariant(),
+                           StringComparison.OrdinalIgnoreCase)) {
+          File.Delete(part); return;
         }
         if (File.Exists(dest)) File.Delete(dest);
         File.Move(part, dest);

@@ -16,19 +16,20 @@ namespace LorviRio.Tests
         static readonly byte[] Update = File.ReadAllBytes(Path.Combine(Stubs, "www", "hub-updates.example", "hub", "LorviRio-1.3.0.exe"));
 
         [Fact]
-        public async Task CheckStagesTheUpdateOnlyWhenItsHashMatches()
+        public async Task CheckStagesTheUpdateOnlyWhenTheFeedsHashMatches()
         {
             Served feed = new Served();
             feed.Files["https://hub-updates.example/hub/u.exe"] = Update;
             string hash = string.Concat(SHA256.Create().ComputeHash(Update).Select(b => b.ToString("x2")));
-            foreach (string sha in new[] { new string('0', 64), hash })
+            string staged = Path.Combine(State, "update", "LorviRio-1.3.0.exe");
+            foreach (string sha in new[] { null, new string('0', 64), hash })
             {
                 feed.Files["https://hub-updates.example/hub/latest.json"] = Encoding.UTF8.GetBytes(
-                    "{\"version\":\"1.3.0\",\"url\":\"https://hub-updates.example/hub/u.exe\",\"sha256\":\"" + sha + "\",\"notes\":\"n\"}");
+                    "{\"version\":\"1.3.0\",\"url\":\"https://hub-updates.example/hub/u.exe\"" + (sha == null ? "" : ",\"sha256\":\"" + sha + "\"") + ",\"notes\":\"n\"}");
                 Updater.ReadyVersion = null;
                 await Updater.Check(new HttpClient(feed));
+                Assert.Equal(sha == hash, File.Exists(staged + ".ok"));
             }
-            string staged = Path.Combine(State, "update", "LorviRio-1.3.0.exe");
             Assert.Equal(new[] { staged, staged + ".ok" }, Directory.GetFiles(Path.Combine(State, "update")).OrderBy(f => f));
             Assert.Equal("1.3.0", Updater.ReadyVersion);
             Assert.Equal(staged, Updater.ReadyPath);
