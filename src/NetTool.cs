@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Runtime.InteropServices;
@@ -157,7 +156,7 @@ namespace LorviRio
                         return p.ExitCode == 0 ? null : "failed";
                     }
                 }
-                catch (System.ComponentModel.Win32Exception wex)
+                catch (Win32Exception wex)
                 {
                     // Native error 1223 is reported as "denied"; every other start failure becomes
                     // "failed".
