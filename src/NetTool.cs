@@ -710,10 +710,10 @@ namespace LorviRio
             Task<string> gcp = get("https://www.gstatic.com/ipranges/cloud.json");
             Task<string> orc = get("https://docs.oracle.com/iaas/tools/public_ip_ranges.json");
             // Country codes; each fetches that country's aggregated IPv4 zone file.
-            string[] cidrs = new[] { "ae", "bh", "sa", "qa", "kw", "om" };
-            var clients = cidrs.Select(c => get("https://www.ipdeny.com/ipblocks/data/aggregated/" + c + "-aggregated.zone")).ToList();
+            string[] countries = new[] { "ae", "bh", "sa", "qa", "kw", "om" };
+            var zones = countries.Select(c => get("https://www.ipdeny.com/ipblocks/data/aggregated/" + c + "-aggregated.zone")).ToList();
             // Since get never throws, every .Result below is already complete and cannot throw.
-            await Task.WhenAll(new[] { az, gcp, orc }.Concat(clients));
+            await Task.WhenAll(new[] { az, gcp, orc }.Concat(zones));
             // The AWS region names whose prefixes are kept.
             string[] keep = new[] { "me-south-1", "me-central-1" };
             // aws
@@ -765,9 +765,9 @@ namespace LorviRio
                         if (cd != null && cd.TryGetValue("cidr", out object cx)) ranges.Add(Convert.ToString(cx));
                     }
                 }
-            // cidrs
+            // country zones
             Regex cidrRe = new Regex(@"^\d{1,3}(\.\d{1,3}){3}/\d{1,2}$");
-            foreach (var t in clients)
+            foreach (var t in zones)
                 if (t.Result != null)
                     foreach (string ln in t.Result.Split('\n'))
                     {
