@@ -107,10 +107,9 @@ namespace LorviRio {
     // One feed read drives both the check and the staged download.
     public static async Task Check(HttpClient http) {
       try {
-        string txt;
         var feed = await http.GetAsync(Feed);
         feed.EnsureSuccessStatusCode();
-        txt = await feed.Content.ReadAsStringAsync();
+        string txt = await feed.Content.ReadAsStringAsync();
         var ser = new System.Web.Script.Serialization.JavaScriptSerializer();
         var o = ser.Deserialize<Dictionary<string, object>>(txt);
         string hv = Convert.ToString(o["version"]);
